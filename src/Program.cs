@@ -49,9 +49,8 @@ namespace ComCreateTest
     internal class Program
     {
         // https://docs.microsoft.com/en-us/windows/desktop/api/combaseapi/nf-combaseapi-cocreateinstance
-        [DllImport("ole32.dll", ExactSpelling = true, PreserveSig = false)]
-        [return: MarshalAs(UnmanagedType.Interface)]
-        public static extern void CoCreateInstance(
+        [DllImport("ole32.dll", ExactSpelling = true)]
+        public static extern int CoCreateInstance(
             [In, MarshalAs(UnmanagedType.LPStruct)] Guid rclsid,
             [MarshalAs(UnmanagedType.IUnknown)] object pUnkOuter,
             CLSCTX dwClsContext,
@@ -105,10 +104,9 @@ namespace ComCreateTest
             try
             {
                 IntPtr result;
-                // With PreserveSig false, a failing HRESULT is thrown as an exception rather than
-                // returned. Only COMException is reported below. The pointer is not used; the call
-                // only tests creation.
-                CoCreateInstance(clsid, null, clsctx, riid, out result);
+                // Marshal.ThrowExceptionForHR throws a failing HRESULT as an exception. Only
+                // COMException is reported below. The pointer is not used; the call only tests creation.
+                Marshal.ThrowExceptionForHR(CoCreateInstance(clsid, null, clsctx, riid, out result));
             }
             catch (COMException comException)
             {
