@@ -104,13 +104,14 @@ namespace ComCreateTest
             try
             {
                 IntPtr result;
-                // Marshal.ThrowExceptionForHR throws a failing HRESULT as an exception. Only
-                // COMException is reported below. The pointer is not used; the call only tests creation.
+                // Marshal.ThrowExceptionForHR throws a failing HRESULT as an exception: a COMException, or
+                // for a mapped HRESULT such as E_INVALIDARG its own type, such as ArgumentException. Each is
+                // reported below. The pointer is not used; the call only tests creation.
                 Marshal.ThrowExceptionForHR(CoCreateInstance(clsid, null, clsctx, riid, out result));
             }
-            catch (COMException comException)
+            catch (Exception exception)
             {
-                Console.WriteLine("*** Error: " + comException.Message);
+                Console.WriteLine("*** Error: " + exception.Message);
                 return;
             }
             Console.WriteLine("Success");
