@@ -76,7 +76,7 @@ namespace ComCreateTest
             }
 
             // Read the arguments
-            System.Guid clsid;
+            Guid clsid;
             if (!Guid.TryParse(args[0], out clsid))
             {
                 Console.WriteLine("Could not parse CLSID.");
